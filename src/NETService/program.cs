@@ -1,0 +1,249 @@
+using System;
+using System.Collections.Generic;
+using System.Text;
+using System.Windows.Forms;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace NETService
+{
+    public class NetWorkerServer
+    {
+        public static NetWorkerServer gNet;
+        public bool KeepAlive;
+        private TcpListener listener;
+        private Thread processor = null;
+        private Socket clientsocket;
+        private Thread clientservice;
+        public List<Clients> clients = new List<Clients>();
+
+        public struct Clients
+        {
+            public EndPoint Host;
+            public Socket Sock;
+            public string A1;
+            public string A2;
+            public bool Connected
+            {
+                get
+                {
+                    if (Sock.Poll(100, SelectMode.SelectRead)) return false;
+                    else
+                        return true;
+                }
+            }
+            public void Clear()
+            {
+                Host = null;
+                Sock = null;
+                A1 = string.Empty;
+                A2 = string.Empty;
+            }
+        }
+
+        public int ListenPort = 8025;
+
+        private delegate void AddClientDelegate(Object obj);
+
+        private DLT698.FrameInfo gFrame = new DLT698.FrameInfo();
+        private DLT698 gasy = new DLT698();
+
+        public NetWorkerServer(int ListenerPort)
+        {
+            gNet = this;
+            ListenPort = ListenerPort;
+        }
+
+        ~NetWorkerServer()
+        {
+            this.Stop();
+        }
+
+        public void Start()
+        {
+            clients.Clear();
+            processor = new Thread(new ThreadStart(StartListening));
+            processor.IsBackground = true;
+            processor.Start();
+        }
+
+        public void Stop()
+        {
+            try
+            {
+                KeepAlive = false;
+                listener.Stop();
+                if (processor != null) processor.Abort();
+            }
+            catch { }
+        }
+
+        private void StartListening()
+        {
+            try
+            {
+                listener = new TcpListener(ListenPort);
+                listener.Start();
+                KeepAlive = true;
+
+                while (KeepAlive)
+                {
+                    Application.DoEvents();
+                    if (listener.Pending())
+                    {
+                        clientsocket = listener.AcceptSocket();
+                        clientservice = new Thread(new ThreadStart(ServiceClient));
+                        clientservice.IsBackground = true;
+                        clientservice.Start();
+                    }
+                }
+            }
+            catch { }
+        }
+
+        private void ServiceClient()
+        {
+            Socket s = clientsocket;
+            try
+            {
+                while (KeepAlive)
+                {
+                    Application.DoEvents();
+                    Byte[] buffer = RecData(s, 1024);
+
+                    if (buffer.Length > 0)
+                    {
+                        EndPoint p = s.RemoteEndPoint;
+                        gasy.ParseData(buffer, buffer.Length, ref gFrame);
+                        MSG.AddInfo("接收终端 " + p.ToString() + " 数据:" + ByteArrayToHexString(buffer));
+                        if (gFrame.AFN == "02" && gFrame.FN == "0001")
+                        {
+                            //链路检测
+                            byte[] okbuffer = LogOK(gFrame.A1, gFrame.A2);
+                            MSG.AddInfo("终端 " + p.ToString() + " 心跳确认:" + ByteArrayToHexString(okbuffer));
+                            s.Send(LogOK(gFrame.A1, gFrame.A2));
+                        }
+                        Clients cl = new Clients();
+                        cl.Host = p;
+                        cl.Sock = s;
+                        cl.A1 = gFrame.A1;
+                        cl.A2 = gFrame.A2;
+                        AddClient(cl);
+
+                        SendToClient(cl, buffer);
+                    }
+                }
+            }
+            catch { }
+        }
+
+        private void SendToClient(Clients cl, Byte[] buffer)
+        {
+            try
+            {
+                for (int i = 0; i < NetWorkerClient.gNet.clients.Count; i++)
+                {
+                    if (NetWorkerClient.gNet.clients[i].Connected && NetWorkerClient.gNet.clients[i].A1 == cl.A1 && NetWorkerClient.gNet.clients[i].A2 == cl.A2)
+                    {
+                        MSG.AddInfo("发送到客户端 " + NetWorkerClient.gNet.clients[i].Host.ToString() + " [A1=" + NetWorkerClient.gNet.clients[i].A1 + ",A2=" + NetWorkerClient.gNet.clients[i].A2 + "]  数据:" + ByteArrayToHexString(buffer));
+                        NetWorkerClient.gNet.clients[i].Sock.Send(buffer);
+                        break;
+                    }
+                    Application.DoEvents();
+                }
+            }
+            catch { }
+        }
+
+        private Byte[] LogOK(string a1, string a2)
+        {
+            gasy.bFlag = 0;
+            gasy.Data = "";
+            gasy.Delay = 0;
+            gasy.PFC = 0;
+            gasy.PW = "00000000000000000000000000000000";
+            gasy.Tp = 0;
+            gasy.strA1 = a1;
+            gasy.strA2 = a2;
+            return gasy.GetSendDate("11", "00", "0001", "0000", "");
+        }
+
+        private byte[] RecData(Socket cl, int len)
+        {
+            Byte[] buffs = new Byte[len];
+            int buffcount = 0;
+            try
+            {
+                buffcount = cl.Receive(buffs);
+            }
+            catch
+            {
+
+            }
+            Byte[] buff = new Byte[buffcount];
+            Array.Copy(buffs, buff, buffcount);
+            return buff;
+        }
+
+        private void AddClient(Object obj)
+        {
+            int index = 0;
+            bool isadd = true;
+            for (int j = (clients.Count - 1); j >= 0; j--)
+            {
+                string ip = clients[j].Host.ToString().Split(':')[0];
+                string port = clients[j].Host.ToString().Split(':')[1];
+                if (((Clients)obj).Host.ToString().Split(':')[0] == ip && ((Clients)obj).Host.ToString().Split(':')[1] == port)
+                {
+                    isadd = false;
+                    index = j;
+                    break;
+                }
+            }
+            if (isadd)
+            {
+                Clients cls;
+                cls.Host = ((Clients)obj).Host;
+                cls.Sock = ((Clients)obj).Sock;
+                cls.A1 = ((Clients)obj).A1;
+                cls.A2 = ((Clients)obj).A2;
+                MSG.AddInfo("终端登录 " + ((Clients)obj).Host.ToString() + " 登录" + " [A1=" + ((Clients)obj).A1 + ",A2=" + ((Clients)obj).A2 + "]");
+                clients.Add(cls);
+            }
+            else
+            {
+                Clients cls;
+                cls = clients[index];
+                cls.A1 = ((Clients)obj).A1;
+                cls.A2 = ((Clients)obj).A2;
+                clients[index] = cls;
+            }
+            Application.DoEvents();
+        }
+
+        public string ByteArrayToHexString(Byte[] data)
+        {
+            StringBuilder sb = new StringBuilder(data.Length * 3);
+            foreach (byte b in data)
+            {
+                sb.Append(Convert.ToString(b, 16).PadLeft(2, '0').PadRight(3, ' '));
+            }
+            return sb.ToString().Trim().ToUpper();
+        }
+
+        public Byte[] HexStringToByteArray(String s)
+        {
+            s = s.Replace("\\r\\n", "");
+            string strTemp = "~!@#$%^&*()_+-={}|[ ]\\;':,.<>?/，。；“”、‘";
+            for (int i = 0; i < strTemp.Length; i++)
+            {
+                s = s.Replace(strTemp.Substring(i, 1), "");
+            }
+            Byte[] buffer = new Byte[s.Length / 2];
+            for (int i = 0; i < s.Length; i += 2)
+                buffer[i / 2] = (Byte)Convert.ToByte(s.Substring(i, 2), 16);
+            return buffer;
+        }
+    }
+}
