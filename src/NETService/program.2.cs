@@ -93,18 +93,18 @@ namespace NETService
                     if (listener.Pending())
                     {
                         clientsocket = listener.AcceptSocket();
-                        clientservice = new Thread(new ThreadStart(ServiceClient));
+                        clientservice = new Thread(new ParameterizedThreadStart(ServiceClient));
                         clientservice.IsBackground = true;
-                        clientservice.Start();
+                        clientservice.Start(clientsocket);
                     }
                 }
             }
             catch { }
         }
 
-        private void ServiceClient()
+        private void ServiceClient(Object obj)
         {
-            Socket s = clientsocket;
+            Socket s = (Socket)obj;
             try
             {
                 while (KeepAlive)
