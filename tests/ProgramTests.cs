@@ -39,7 +39,8 @@ public class ProgramTests : IDisposable
     {
         MSG.AddInfo("first");
         MSG.AddInfo("second");
-        Assert.Equal(new[] { "first", "second" }, Log().Skip(Log().Length - 2));
+        string[] log = Log();
+        Assert.Equal(new[] { "first", "second" }, log.Skip(log.Length - 2));
     }
 
     [Fact]

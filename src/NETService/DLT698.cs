@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Text;
 
 namespace NETService
 {
@@ -75,8 +74,9 @@ namespace NETService
             foreach (byte b in user) cs += b;
             frame.Add(cs);
             frame.Add(0x16);
-            Data = BitConverter.ToString(frame.ToArray()).Replace("-", " ");
-            return frame.ToArray();
+            byte[] bytes = frame.ToArray();
+            Data = BitConverter.ToString(bytes).Replace("-", " ");
+            return bytes;
         }
 
         private static byte[] Hex(string s)
