@@ -74,7 +74,7 @@ namespace NETService
             {
                 KeepAlive = false;
                 listener.Stop();
-                if (processor != null) processor.Abort();
+                if (processor != null) processor.Join();
             }
             catch { }
         }
