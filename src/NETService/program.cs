@@ -28,7 +28,7 @@ namespace NETService
             {
                 get
                 {
-                    if (Sock.Poll(100, SelectMode.SelectRead)) return false;
+                    if (Sock.Poll(100, SelectMode.SelectRead) && Sock.Available == 0) return false;
                     else
                         return true;
                 }
