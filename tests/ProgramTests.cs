@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using NETService;
 using Xunit;
@@ -12,6 +13,8 @@ public class ProgramTests : IDisposable
 {
     const string Login = "68 32 00 32 00 68 C9 34 12 01 00 00 02 70 00 00 01 00 83 16";
     const string OtherLogin = "68 32 00 32 00 68 C9 78 56 02 00 00 02 70 00 00 01 00 0C 16";
+    const string Confirmation = "68 32 00 32 00 68 0B 34 12 01 00 00 00 60 00 00 01 00 B3 16";
+    const string Request = "68 32 00 32 00 68 4B 34 12 01 00 00 0C 70 00 00 01 00 0F 16";
 
     readonly int terminalPort = FreePort(), clientPort = FreePort();
     readonly Thread program;
@@ -49,7 +52,7 @@ public class ProgramTests : IDisposable
         using (Socket terminal = Connect(terminalPort))
         {
             terminal.Send(Hex(Login));
-            Assert.Equal("68 32 00 32 00 68 0B 34 12 01 00 00 00 60 00 00 01 00 B3 16", Read(terminal, 3000));
+            Assert.Equal(Confirmation, Read(terminal, 3000));
             WaitLog("接收终端 127.0.0.1:");
             WaitLog("心跳确认");
             WaitLog("登录 [A1=1234,A2=0001]");
@@ -70,9 +73,8 @@ public class ProgramTests : IDisposable
             Read(other, 3000);
             WaitLog("[A1=5678,A2=0002]");
 
-            string request = "68 32 00 32 00 68 4B 34 12 01 00 00 0C 70 00 00 01 00 0F 16";
-            client.Send(Hex(request));
-            Assert.Equal(request, Read(terminal, 3000));
+            client.Send(Hex(Request));
+            Assert.Equal(Request, Read(terminal, 3000));
             Assert.Equal("", Read(other, 500));
             WaitLog("从客户端 127.0.0.1:");
             WaitLog("向终端 127.0.0.1:");
@@ -82,6 +84,20 @@ public class ProgramTests : IDisposable
             Assert.Equal(answer, Read(client, 3000));
             WaitLog("发送到客户端 127.0.0.1:");
         }
+    }
+
+    [Fact]
+    public void PeersSendingAtOnceAreEachServedUnderTheirOwnAddressAndDroppedOnClose()
+    {
+        Socket[] terminals = Enumerable.Range(0, 20).Select(i => Connect(terminalPort)).ToArray();
+        Socket[] clients = Enumerable.Range(0, 20).Select(i => Connect(clientPort)).ToArray();
+        Parallel.For(0, 20, i => terminals[i].Send(Hex(WithA2(Login, i))));
+        for (int i = 0; i < 20; i++) Assert.Equal(WithA2(Confirmation, i), Read(terminals[i], 3000));
+        Until(() => NetWorkerServer.gNet.clients.Count == 20);
+        Parallel.For(0, 20, i => clients[i].Send(Hex(WithA2(Request, i))));
+        for (int i = 0; i < 20; i++) Assert.Equal(WithA2(Request, i), Read(terminals[i], 3000));
+        foreach (Socket s in terminals.Concat(clients)) s.Close();
+        Until(() => NetWorkerServer.gNet.clients.Count == 0 && NetWorkerClient.gNet.clients.Count == 0);
     }
 
     [Fact]
@@ -139,6 +155,15 @@ public class ProgramTests : IDisposable
     internal static byte[] Hex(string s)
     {
         return s.Split(' ').Select(b => Convert.ToByte(b, 16)).ToArray();
+    }
+
+    // The 20-byte frame with A2 set to a2 and its CS made again.
+    static string WithA2(string frame, int a2)
+    {
+        byte[] b = Hex(frame);
+        b[9] = (byte)a2;
+        b[18] = (byte)b.Skip(6).Take(12).Sum(x => x);
+        return BitConverter.ToString(b).Replace("-", " ");
     }
 
     // What arrives within the time, as "68 32 00" text; "" when nothing does.

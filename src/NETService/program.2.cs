@@ -46,7 +46,6 @@ namespace NETService
 
         private delegate void AddClientDelegate(Object obj);
 
-        private DLT698.FrameInfo gFrame = new DLT698.FrameInfo();
         private DLT698 gasy = new DLT698();
 
         public NetWorkerClient(int ListenerPort)
@@ -105,6 +104,7 @@ namespace NETService
         private void ServiceClient(Object obj)
         {
             Socket s = (Socket)obj;
+            DLT698.FrameInfo gFrame = new DLT698.FrameInfo();
             try
             {
                 while (KeepAlive)
@@ -122,13 +122,19 @@ namespace NETService
                         cl.Sock = s;
                         cl.A1 = gFrame.A1;
                         cl.A2 = gFrame.A2;
-                        AddClient(cl);
+                        lock (clients) AddClient(cl);
 
                         SendToServer(cl, buffer);
                     }
+                    else break;
                 }
             }
             catch { }
+            finally
+            {
+                lock (clients) clients.RemoveAll(c => c.Sock == s);
+                s.Close();
+            }
         }
 
         private byte[] RecData(Socket cl, int len)
@@ -152,6 +158,7 @@ namespace NETService
         {
             try
             {
+                lock (NetWorkerServer.gNet.clients)
                 for (int i = 0; i < NetWorkerServer.gNet.clients.Count; i++)
                 {
                     if (NetWorkerServer.gNet.clients[i].A1 == cl.A1 && NetWorkerServer.gNet.clients[i].A2 == cl.A2 && NetWorkerServer.gNet.clients[i].Connected)

@@ -46,7 +46,6 @@ namespace NETService
 
         private delegate void AddClientDelegate(Object obj);
 
-        private DLT698.FrameInfo gFrame = new DLT698.FrameInfo();
         private DLT698 gasy = new DLT698();
 
         public NetWorkerServer(int ListenerPort)
@@ -105,6 +104,7 @@ namespace NETService
         private void ServiceClient(Object obj)
         {
             Socket s = (Socket)obj;
+            DLT698.FrameInfo gFrame = new DLT698.FrameInfo();
             try
             {
                 while (KeepAlive)
@@ -129,19 +129,26 @@ namespace NETService
                         cl.Sock = s;
                         cl.A1 = gFrame.A1;
                         cl.A2 = gFrame.A2;
-                        AddClient(cl);
+                        lock (clients) AddClient(cl);
 
                         SendToClient(cl, buffer);
                     }
+                    else break;
                 }
             }
             catch { }
+            finally
+            {
+                lock (clients) clients.RemoveAll(c => c.Sock == s);
+                s.Close();
+            }
         }
 
         private void SendToClient(Clients cl, Byte[] buffer)
         {
             try
             {
+                lock (NetWorkerClient.gNet.clients)
                 for (int i = 0; i < NetWorkerClient.gNet.clients.Count; i++)
                 {
                     if (NetWorkerClient.gNet.clients[i].Connected && NetWorkerClient.gNet.clients[i].A1 == cl.A1 && NetWorkerClient.gNet.clients[i].A2 == cl.A2)
@@ -158,15 +165,18 @@ namespace NETService
 
         private Byte[] LogOK(string a1, string a2)
         {
-            gasy.bFlag = 0;
-            gasy.Data = "";
-            gasy.Delay = 0;
-            gasy.PFC = 0;
-            gasy.PW = "00000000000000000000000000000000";
-            gasy.Tp = 0;
-            gasy.strA1 = a1;
-            gasy.strA2 = a2;
-            return gasy.GetSendDate("11", "00", "0001", "0000", "");
+            lock (gasy)
+            {
+                gasy.bFlag = 0;
+                gasy.Data = "";
+                gasy.Delay = 0;
+                gasy.PFC = 0;
+                gasy.PW = "00000000000000000000000000000000";
+                gasy.Tp = 0;
+                gasy.strA1 = a1;
+                gasy.strA2 = a2;
+                return gasy.GetSendDate("11", "00", "0001", "0000", "");
+            }
         }
 
         private byte[] RecData(Socket cl, int len)
