@@ -101,6 +101,13 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
+    public void APortAlreadyTakenIsReportedInTheLog()
+    {
+        new NetWorkerServer(clientPort).Start();
+        WaitLog("终端监听 " + clientPort + " 停止:");
+    }
+
+    [Fact]
     public void FrameWithAWrongChecksumGetsNoReply()
     {
         using (Socket terminal = Connect(terminalPort))

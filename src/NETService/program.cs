@@ -98,7 +98,10 @@ namespace NETService
                     }
                 }
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MSG.AddInfo("终端监听 " + ListenPort + " 停止:" + ex.Message);
+            }
         }
 
         private void ServiceClient(Object obj)
