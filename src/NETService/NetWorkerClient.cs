@@ -46,7 +46,7 @@ namespace NETService
 
         private delegate void AddClientDelegate(Object obj);
 
-        private DLT698 gasy = new DLT698();
+        private DLT698 codec = new DLT698();
 
         public NetWorkerClient(int ListenerPort)
         {
@@ -107,7 +107,7 @@ namespace NETService
         private void ServiceClient(Object obj)
         {
             Socket s = (Socket)obj;
-            DLT698.FrameInfo gFrame = new DLT698.FrameInfo();
+            DLT698.FrameInfo frame = new DLT698.FrameInfo();
             try
             {
                 while (KeepAlive)
@@ -117,14 +117,14 @@ namespace NETService
                     if (buffer.Length > 0)
                     {
                         EndPoint p = s.RemoteEndPoint;
-                        gasy.ParseData(buffer, buffer.Length, ref gFrame);
+                        codec.ParseData(buffer, buffer.Length, ref frame);
                         MSG.AddInfo("从客户端 " + p.ToString() + " 接收:" + ByteArrayToHexString(buffer));
 
                         Clients cl = new Clients();
                         cl.Host = p;
                         cl.Sock = s;
-                        cl.A1 = gFrame.A1;
-                        cl.A2 = gFrame.A2;
+                        cl.A1 = frame.A1;
+                        cl.A2 = frame.A2;
                         lock (clients) AddClient(cl);
 
                         SendToServer(cl, buffer);

@@ -46,7 +46,7 @@ namespace NETService
 
         private delegate void AddClientDelegate(Object obj);
 
-        private DLT698 gasy = new DLT698();
+        private DLT698 codec = new DLT698();
 
         public NetWorkerServer(int ListenerPort)
         {
@@ -107,7 +107,7 @@ namespace NETService
         private void ServiceClient(Object obj)
         {
             Socket s = (Socket)obj;
-            DLT698.FrameInfo gFrame = new DLT698.FrameInfo();
+            DLT698.FrameInfo frame = new DLT698.FrameInfo();
             try
             {
                 while (KeepAlive)
@@ -118,20 +118,20 @@ namespace NETService
                     if (buffer.Length > 0)
                     {
                         EndPoint p = s.RemoteEndPoint;
-                        gasy.ParseData(buffer, buffer.Length, ref gFrame);
+                        codec.ParseData(buffer, buffer.Length, ref frame);
                         MSG.AddInfo("接收终端 " + p.ToString() + " 数据:" + ByteArrayToHexString(buffer));
-                        if (gFrame.AFN == "02" && gFrame.FN == "0001")
+                        if (frame.AFN == "02" && frame.FN == "0001")
                         {
                             //链路检测
-                            byte[] okbuffer = LogOK(gFrame.A1, gFrame.A2);
+                            byte[] okbuffer = LogOK(frame.A1, frame.A2);
                             MSG.AddInfo("终端 " + p.ToString() + " 心跳确认:" + ByteArrayToHexString(okbuffer));
-                            s.Send(LogOK(gFrame.A1, gFrame.A2));
+                            s.Send(LogOK(frame.A1, frame.A2));
                         }
                         Clients cl = new Clients();
                         cl.Host = p;
                         cl.Sock = s;
-                        cl.A1 = gFrame.A1;
-                        cl.A2 = gFrame.A2;
+                        cl.A1 = frame.A1;
+                        cl.A2 = frame.A2;
                         lock (clients) AddClient(cl);
 
                         SendToClient(cl, buffer);
@@ -168,17 +168,17 @@ namespace NETService
 
         private Byte[] LogOK(string a1, string a2)
         {
-            lock (gasy)
+            lock (codec)
             {
-                gasy.bFlag = 0;
-                gasy.Data = "";
-                gasy.Delay = 0;
-                gasy.PFC = 0;
-                gasy.PW = "00000000000000000000000000000000";
-                gasy.Tp = 0;
-                gasy.strA1 = a1;
-                gasy.strA2 = a2;
-                return gasy.GetSendDate("11", "00", "0001", "0000", "");
+                codec.bFlag = 0;
+                codec.Data = "";
+                codec.Delay = 0;
+                codec.PFC = 0;
+                codec.PW = "00000000000000000000000000000000";
+                codec.Tp = 0;
+                codec.strA1 = a1;
+                codec.strA2 = a2;
+                return codec.GetSendDate("11", "00", "0001", "0000", "");
             }
         }
 
