@@ -125,7 +125,7 @@ namespace NETService
                             //链路检测
                             byte[] okbuffer = LogOK(frame.A1, frame.A2);
                             MSG.AddInfo("终端 " + p.ToString() + " 心跳确认:" + ByteArrayToHexString(okbuffer));
-                            s.Send(LogOK(frame.A1, frame.A2));
+                            s.Send(okbuffer);
                         }
                         Clients cl = new Clients();
                         cl.Host = p;
@@ -255,7 +255,7 @@ namespace NETService
             }
             Byte[] buffer = new Byte[s.Length / 2];
             for (int i = 0; i < s.Length; i += 2)
-                buffer[i / 2] = (Byte)Convert.ToByte(s.Substring(i, 2), 16);
+                buffer[i / 2] = Convert.ToByte(s.Substring(i, 2), 16);
             return buffer;
         }
     }
